@@ -1,0 +1,3 @@
+namespace DorreRel.Core.Models;
+
+public sealed record ConnectionInfo(ConnectionMethod Method, Fl5DeviceNetwork DeviceNetwork, bool Internet);

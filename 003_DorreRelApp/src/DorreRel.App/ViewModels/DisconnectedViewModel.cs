@@ -1,0 +1,10 @@
+using System.Windows.Input;
+
+namespace DorreRel.App.ViewModels;
+
+public sealed class DisconnectedViewModel(string message, ICommand reconnectCommand, ICommand quitCommand) : ScreenViewModel
+{
+    public string Message { get; } = message;
+    public ICommand ReconnectCommand { get; } = reconnectCommand;
+    public ICommand QuitCommand { get; } = quitCommand;
+}
