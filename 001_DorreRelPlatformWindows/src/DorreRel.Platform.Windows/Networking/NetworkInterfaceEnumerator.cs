@@ -30,11 +30,11 @@ public static class NetworkInterfaceEnumerator
                     Id: nic.Id,
                     Name: nic.Name,
                     Description: nic.Description,
-                    IsInternetConnected: internet,
-                    IsWifi: isWifi,
-                    IsOperational: operational,
-                    ProviderName: internet && !string.IsNullOrWhiteSpace(providerName) ? providerName : null,
-                    IsDomainAuthenticated: network.domain));
+                    HasInternet: internet,
+                    IsWireless: isWifi,
+                    IsUp: operational,
+                    NetworkName: internet && !string.IsNullOrWhiteSpace(providerName) ? providerName : null,
+                    IsDomainNetwork: network.domain));
             }
 
             return result.OrderBy(i => IsVirtual(i.Description) ? 1 : 0).ToList();

@@ -1,4 +1,4 @@
 namespace DorreRel.Core.Models;
 
 /// <summary>route a Wired uplink stands on</summary>
-public enum RouteKind { Wired, ExistingWifi, SoftAp }
+public enum RouteKind { Direct, Network, SoftAp }

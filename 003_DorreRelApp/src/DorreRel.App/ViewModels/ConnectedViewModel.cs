@@ -28,12 +28,12 @@ public sealed partial class ConnectedViewModel : ScreenViewModel
     public string MethodLabel => Method switch
     {
         ConnectionMethod.Wired => "Wired (Ethernet)",
-        ConnectionMethod.DeviceHotspot => "Wi-Fi (Ralvalin5 AP)",
+        ConnectionMethod.WiFi => "Wi-Fi (Ralvalin5 AP)",
         _ => "Network (ralvalin5.local)",
     };
     public bool GetInternetEnabled => true;
-    public string GetInternetLabel => InternetActive ? "Internet active" : "Get internet (firmware)";
-    public bool HotspotReminderVisible => ActiveInternet == InternetProvisionMethod.LinuxHotspot;
+    public string GetInternetLabel => InternetKnown ? "Internet active" : "Get internet (firmware)";
+    public bool HotspotReminderVisible => ActiveInternet == InternetProvisionMethod.StaJoin;
     public string HotspotReminderText => "The Ralvalin5 is using the Wi-Fi network you turned on for internet. You can turn it off once the firmware update finishes.";
     public ICommand DisconnectCommand { get; }
     public ICommand GetInternetCommand { get; }

@@ -2,7 +2,7 @@ using System.Windows.Input;
 
 namespace DorreRel.App.ViewModels;
 
-public sealed class InternetChooseMethodViewModel(string? icsSourceLabel, string? icsTargetLabel, ICommand useIcsCommand, ICommand useWifiCommand, ICommand cancelCommand) : ScreenViewModel
+public sealed partial class InternetChooseMethodViewModel(string? icsSourceLabel, string? icsTargetLabel, ICommand useIcsCommand, ICommand useWifiCommand, ICommand cancelCommand) : ScreenViewModel
 {
     public string Headline => "How should the Ralvalin5 get internet?";
     public string IcsSourceLabel { get; } = icsSourceLabel!;

@@ -6,7 +6,7 @@ namespace DorreRel.App.ViewModels;
 /// The host's internet can't be shared with the Ralvalin5. Offers the alternative
 /// (Wi-Fi) route.
 /// </summary>
-public sealed class InternetSharingUnavailableViewModel(string? pcSummary, string? reason, ICommand scanCommand, ICommand manualCommand, ICommand cancelCommand) : ScreenViewModel
+public sealed partial class InternetSharingUnavailableViewModel(string? pcSummary, string? reason, ICommand scanCommand, ICommand manualCommand, ICommand cancelCommand) : ScreenViewModel
 {
     public string Headline => "Internet sharing isn't available";
     public string? PcSummary { get; } = pcSummary;

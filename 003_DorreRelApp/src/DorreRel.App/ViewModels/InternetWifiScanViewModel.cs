@@ -5,7 +5,7 @@ using DorreRel.Core.Models;
 namespace DorreRel.App.ViewModels;
 
 /// <summary>One network row in the scan-results list; <see cref="SelectCommand"/> opens credential entry for it.</summary>
-public sealed class WifiNetworkChoiceViewModel(AvailableWifiNetwork network, ICommand selectCommand) : ScreenViewModel
+public sealed partial class WifiNetworkChoiceViewModel(AvailableWifiNetwork network, ICommand selectCommand) : ScreenViewModel
 {
     public AvailableWifiNetwork Network { get; } = network;
     public string Ssid => Network.Ssid;
@@ -25,7 +25,7 @@ public sealed class WifiNetworkChoiceViewModel(AvailableWifiNetwork network, ICo
     }
 }
 
-public sealed class InternetWifiScanViewModel(bool scanning, IReadOnlyList<WifiNetworkChoiceViewModel> networks, string? message, ICommand rescanCommand, ICommand manualCommand, ICommand cancelCommand) : ScreenViewModel
+public sealed partial class InternetWifiScanViewModel(bool scanning, IReadOnlyList<WifiNetworkChoiceViewModel> networks, string? message, ICommand rescanCommand, ICommand manualCommand, ICommand cancelCommand) : ScreenViewModel
 {
     public string Headline => "Choose a Wi-Fi network";
     public string Body => "Pick a network with internet access for the Ralvalin5 to join. To use a phone hotspot, turn it on now and scan again.";

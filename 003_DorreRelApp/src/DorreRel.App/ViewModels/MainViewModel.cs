@@ -195,12 +195,16 @@ namespace DorreRel.App.ViewModels
             }
         }
 
+        private static string ComposeTitle(OnboardingState state) => state is ConnectedState s
+            ? BuildConnectedTitle(s.Method, s.DeviceNetwork!, s.DeviceHasInternet)
+            : AppName;
+
         private static string BuildConnectedTitle(ConnectionMethod method, Fl5DeviceNetwork net, bool internet)
         {
             var via = method switch
             {
-                ConnectionMethod.DirectEthernet => "via Ethernet",
-                ConnectionMethod.DeviceApHosted => "via Ralvalin5 AP",
+                ConnectionMethod.Wired => "via Ethernet",
+                ConnectionMethod.WiFi => "via Ralvalin5 AP",
                 _ => DescribeDeviceUplink(net),
             };
             var internetState = internet ? "Internet connected" : "No internet";

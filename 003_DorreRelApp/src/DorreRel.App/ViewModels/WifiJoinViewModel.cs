@@ -2,7 +2,7 @@ using System.Windows.Input;
 
 namespace DorreRel.App.ViewModels;
 
-public sealed class WifiJoinViewModel(string status, string ssid, bool manualFallbackAvailable, bool showPressAndHold, ICommand retryCommand, ICommand cancelCommand, string? statusHint = null, string? detail = null) : ScreenViewModel
+public sealed partial class WifiJoinViewModel(string status, string ssid, bool manualFallbackAvailable, bool showPressAndHold, ICommand retryCommand, ICommand cancelCommand, string? statusHint = null, string? detail = null) : ScreenViewModel
 {
     public string Status { get; } = status;
     public string? Detail { get; } = detail;

@@ -561,13 +561,13 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
             {
                 if (IsIPv4LinkLocalText(eth0))
                 {
-                    reachable.Add(new Fl5DeviceInterface(Fl5InterfaceKind.DirectCable, seedUrl, eth0, null, "Direct Ethernet cable", false));
+                    reachable.Add(new Fl5DeviceInterface(Fl5InterfaceKind.DirectEthernet, seedUrl, eth0, null, "Direct Ethernet cable", false));
                 }
                 else
                 {
                     var ipUrl = "https://" + eth0;
                     var baseUrl = await ProbeIsFl5Async(ipUrl, ct).ConfigureAwait(false) ? ipUrl : seedUrl;
-                    reachable.Add(new Fl5DeviceInterface(Fl5InterfaceKind.Ethernet, baseUrl, eth0, null, "On your network — Ethernet", true));
+                    reachable.Add(new Fl5DeviceInterface(Fl5InterfaceKind.NetworkedEthernet, baseUrl, eth0, null, "On your network — Ethernet", true));
                 }
             }
 
@@ -912,7 +912,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
     public string GetDeviceBaseUrl(ConnectionMethod method) => method switch
     {
         ConnectionMethod.Wired => _sessionProxyBaseUrl ?? _sessionDeviceBaseUrl ?? WiredBaseUrl,
-        ConnectionMethod.Wifi => _wifiDeviceBaseUrl ?? WiredBaseUrl,
+        ConnectionMethod.WiFi => _wifiDeviceBaseUrl ?? WiredBaseUrl,
         _ => _sessionProxyBaseUrl ?? _sessionDeviceBaseUrl ?? WiredBaseUrl,
     };
 
@@ -1107,12 +1107,12 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
             if (!string.IsNullOrEmpty(ssid) || !string.IsNullOrEmpty(password))
             {
                 var trust = await GetDeviceTrustAsync(ct).ConfigureAwait(false);
-                if (trust == DeviceTrust.Untrusted)
+                if (trust == DeviceTrust.Unverified)
                 {
                     return false;
                 }
 
-                if (trust == DeviceTrust.Pinned)
+                if (trust == DeviceTrust.Verified)
                 {
                     client = _strictHttp;
                 }
@@ -1139,7 +1139,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
     {
         if (_wifiDeviceBaseUrl != null)
         {
-            return DeviceTrust.Local;
+            return DeviceTrust.Direct;
         }
 
         try
@@ -1147,10 +1147,10 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
             var link = await ProbeSessionLinkAsync(ct).ConfigureAwait(false);
             if (IsDirectCableLink(link.Nic, link.Local, link.Remote))
             {
-                return DeviceTrust.Local;
+                return DeviceTrust.Direct;
             }
 
-            return IsAcceptedDeviceKey(link.Certificate) ? DeviceTrust.Pinned : DeviceTrust.Untrusted;
+            return IsAcceptedDeviceKey(link.Certificate) ? DeviceTrust.Verified : DeviceTrust.Unverified;
         }
         catch (OperationCanceledException)
         {
@@ -1158,7 +1158,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
         }
         catch
         {
-            return DeviceTrust.Untrusted;
+            return DeviceTrust.Unverified;
         }
     }
 

@@ -269,7 +269,7 @@ public sealed class Fl5OnboardingCoordinator
 
         // No per-interface data: build one from the route itself.
         await ConnectViaInterfaceAsync(new Fl5DeviceInterface(
-            route.Kind == RouteKind.Direct ? Fl5InterfaceKind.DirectEthernet : Fl5InterfaceKind.Network,
+            route.Kind == RouteKind.Direct ? Fl5InterfaceKind.DirectEthernet : Fl5InterfaceKind.NetworkedEthernet,
             route.DeviceBaseUrl ?? string.Empty,
             string.Empty,
             route.Ssid,
@@ -489,7 +489,7 @@ public sealed class Fl5OnboardingCoordinator
                         return;
                     }
                     _securedAttempted = true;
-                    SetState(new PasswordEntryState(know.Ssid, "Couldn't connect with the saved password.", KnownPassword: know.Password));
+                    SetState(new PasswordEntryState(know.Ssid, "Couldn't connect with the saved password.", PrefillPassword: know.Password));
                     return;
                 }
 
@@ -548,7 +548,7 @@ public sealed class Fl5OnboardingCoordinator
                             await OnSecuredConnectedAsync(secured.Ssid, pw, secured.Bssid ?? saved.Bssid, ct).ConfigureAwait(false);
                             return;
                         }
-                        SetState(new PasswordEntryState(secured.Ssid, "Saved password didn't work.", KnownPassword: pw));
+                        SetState(new PasswordEntryState(secured.Ssid, "Saved password didn't work.", PrefillPassword: pw));
                         return;
                     }
                     SetState(new PasswordEntryState(secured.Ssid));
@@ -649,7 +649,7 @@ public sealed class Fl5OnboardingCoordinator
             }
             else
             {
-                SetState(new PasswordEntryState(ssid, "Connection failed. Check the password.", KnownPassword: password));
+                SetState(new PasswordEntryState(ssid, "Connection failed. Check the password.", PrefillPassword: password));
             }
         }
         catch (OperationCanceledException) { }
@@ -1251,6 +1251,18 @@ public sealed class Fl5OnboardingCoordinator
             _hostWifiChanged = false;
             _internetLinkMoved = false;
         }
+    }
+
+    /// <summary>
+    /// Re-reads the device's network and internet while <see cref="ConnectedState"/> shows
+    /// (for the window title); null on every other screen.
+    /// </summary>
+    public async Task<ConnectionInfo?> RefreshConnectionInfoAsync()
+    {
+        if (State is not ConnectedState cs) return null;
+        var network = await SafeGetDeviceNetworkAsync(CancellationToken.None).ConfigureAwait(false);
+        var internet = await _manager.DeviceHasInternetAsync().ConfigureAwait(false);
+        return new ConnectionInfo(cs.Method, network!, internet);
     }
 
     // ====== Disconnect ======

@@ -44,7 +44,7 @@ public sealed class MockFl5ConnectionManager : IFl5ConnectionManager
         }
 
         var device = new Fl5DiscoveredDevice(
-            DirectAddress: "169.254.10.20",
+            Id: "169.254.10.20",
             Interfaces: new[]
             {
                 new Fl5DeviceInterface(Fl5InterfaceKind.DirectEthernet, "https://169.254.10.20", "169.254.10.20", null, "Direct Ethernet cable", false),
@@ -95,7 +95,7 @@ public sealed class MockFl5ConnectionManager : IFl5ConnectionManager
         await Task.Delay(400, ct).ConfigureAwait(false);
         ProgressChanged?.Invoke(this, "Applying settings…");
         await Task.Delay(400, ct).ConfigureAwait(false);
-        return new Fl5ApBootstrap("Ralvalin5", "ralvalin5", IcsWasEnabled: false, SsidBroadcastWasOn: false);
+        return new Fl5ApBootstrap("Ralvalin5", "ralvalin5", OriginalEnableAp: false, OriginalEnableSsid: false);
     }
 
     public async Task<bool> JoinFl5ApSecuredAsync(string ssid, string password, string? bssid = null, CancellationToken ct = default)
@@ -184,8 +184,8 @@ public sealed class MockFl5ConnectionManager : IFl5ConnectionManager
     {
         await Task.Delay(1500, ct).ConfigureAwait(false);
         return DeviceOnline || _foundOnNetwork || (_staPushed && !EthernetBlocksWifiInternet)
-            ? DeviceInternetStatus.HasInternet
-            : DeviceInternetStatus.NoInternet;
+            ? DeviceInternetStatus.Online
+            : DeviceInternetStatus.Offline;
     }
 
     public async Task<IReadOnlyList<NetworkInterfaceInfo>> GetHostInternetConnectionsAsync(CancellationToken ct = default)
@@ -212,7 +212,7 @@ public sealed class MockFl5ConnectionManager : IFl5ConnectionManager
     public async Task<Fl5StaStatus?> GetDeviceStaStatusAsync(CancellationToken ct = default)
     {
         await Task.Delay(300, ct).ConfigureAwait(false);
-        if (!_staPushed) return new Fl5StaStatus(null, null, IsConnected: true, IsConnecting: false, DisconnectReason: 0);
+        if (!_staPushed) return new Fl5StaStatus(null, null, EthernetConnected: true, Connecting: false, Failures: 0);
         bool nowConnected = InternetProvisioningSucceeds && Interlocked.Increment(ref _staStatusPolls) >= 2;
         return new Fl5StaStatus(
             _staSsid,

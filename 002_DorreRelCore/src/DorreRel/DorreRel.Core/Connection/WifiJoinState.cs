@@ -6,5 +6,6 @@ public sealed record WifiJoinState(
     bool ManualFallbackAvailable = false,
     bool ShowPressAndHold = true,
     string? StatusHint = null,
-    string? Detail = null)
+    string? Detail = null,
+    bool HoldActive = false)
     : OnboardingState;
