@@ -73,7 +73,8 @@ namespace DorreRel.App.ViewModels
                     s.Routes.Select(r => new RouteChoiceViewModel(r.Label, r.Detail,
                         new AsyncRelayCommand(() => _coordinator.SelectRouteAsync(r))))
                         .ToList(),
-                    new AsyncRelayCommand(() => _coordinator.DeviceDoesNotAppearAsync())),
+                    new AsyncRelayCommand(() => _coordinator.DeviceDoesNotAppearAsync()),
+                    new RelayCommand(() => _coordinator.ChooseWired())),
 
                 InterfaceSelectionState s => new InterfaceSelectionViewModel(
                     s.Interfaces.Select(i => new RouteChoiceViewModel(i.Label, i.Address,

@@ -29,14 +29,16 @@ namespace DorreRel.App.ViewModels
 
     public sealed class DeviceSelectionViewModel : ScreenViewModel
     {
-        public DeviceSelectionViewModel(IReadOnlyList<RouteChoiceViewModel> routes, ICommand deviceMissingCommand)
+        public DeviceSelectionViewModel(IReadOnlyList<RouteChoiceViewModel> routes, ICommand deviceMissingCommand, ICommand chooseWiredCommand)
         {
             Routes = routes;
             DeviceMissingCommand = deviceMissingCommand;
+            ChooseWiredCommand = chooseWiredCommand;
         }
 
         public IReadOnlyList<RouteChoiceViewModel> Routes { get; }
         public ICommand DeviceMissingCommand { get; }
+        public ICommand ChooseWiredCommand { get; }
 
         public string Headline => Routes.Count <= 1 ? "Ralvalin5 found" : "Select your Ralvalin5";
 
