@@ -8,6 +8,7 @@ public class HostRestoreJournalTests
     public void SavedRecordLoadsBack_AndAnEmptyRecordLeavesNothingPending()
     {
         var dataHome = Path.Combine(Path.GetTempPath(), "dorrerel-journal-" + Guid.NewGuid().ToString("N"));
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Directory.CreateDirectory(dataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
 
@@ -26,6 +27,7 @@ public class HostRestoreJournalTests
         HostRestoreJournal.Save(new HostRestoreRecord());
         Assert.Null(HostRestoreJournal.Load());
         Assert.Empty(Directory.GetFiles(dataHome, "*", SearchOption.AllDirectories));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
         Directory.Delete(dataHome, recursive: true);
     }
 }
