@@ -1,3 +1,4 @@
+using DorreRel.Core.Abstractions;
 using DorreRel.Core.Connection;
 using DorreRel.Core.Mock;
 using DorreRel.Core.Models;
@@ -8,7 +9,7 @@ namespace DorreRel.Tests;
 /// <summary>Giving the connected device internet, driven through the coordinator as the app joins it.</summary>
 public class InternetJobTests
 {
-    private static async Task<Fl5OnboardingCoordinator> ScanForInternetWifiAsync(MockFl5ConnectionManager manager)
+    private static async Task<Fl5OnboardingCoordinator> ScanForInternetWifiAsync(IFl5ConnectionManager manager)
     {
         var coordinator = await ConnectByCableAsync(manager);
         await coordinator.GetInternetAsync();
@@ -105,5 +106,16 @@ public class InternetJobTests
 
         await coordinator.StopInternetAsync();
         Assert.Contains("left the Wi-Fi network", Assert.IsType<DisconnectedState>(coordinator.State).Message);
+
+        // Cancelling while the device's network is read on its new network keeps the connection screen.
+        var stalled = await ScanForInternetWifiAsync(StalledManager.Create(new MockFl5ConnectionManager(), "GetDeviceNetworkAsync"));
+        stalled.SelectInternetWifiNetwork(Assert.IsType<InternetWifiScanState>(stalled.State).Networks.Single(n => n.Ssid == "Mock Home"));
+        await stalled.SubmitInternetWifiAsync("Mock Home", "password1");
+        var following = stalled.EthernetUnpluggedAsync();
+        await WaitForAsync<InternetIcsWorkingState>(stalled, s => s.Detail?.StartsWith("Found the Ralvalin5") == true);
+        await Task.Delay(2500);
+        stalled.CancelInternet();
+        await following;
+        Assert.IsType<ConnectedState>(stalled.State);
     }
 }

@@ -1,3 +1,4 @@
+using DorreRel.Core.Abstractions;
 using DorreRel.Core.Connection;
 using DorreRel.Core.Mock;
 using DorreRel.Core.Models;
@@ -7,7 +8,7 @@ namespace DorreRel.Tests;
 /// <summary>Builds the coordinator as AppServices.CreateCoordinator does in mock mode, and waits on its state.</summary>
 internal static class Onboarding
 {
-    public static Fl5OnboardingCoordinator Create(MockFl5ConnectionManager manager, InMemoryCredentialStore? store = null) =>
+    public static Fl5OnboardingCoordinator Create(IFl5ConnectionManager manager, InMemoryCredentialStore? store = null) =>
         new(manager, store ?? new InMemoryCredentialStore());
 
     /// <summary>Polls <see cref="Fl5OnboardingCoordinator.State"/> until it is a <typeparamref name="T"/> that matches.</summary>
@@ -24,7 +25,7 @@ internal static class Onboarding
     }
 
     /// <summary>Detection, the found device, then its direct-Ethernet interface.</summary>
-    public static async Task<Fl5OnboardingCoordinator> ConnectByCableAsync(MockFl5ConnectionManager manager)
+    public static async Task<Fl5OnboardingCoordinator> ConnectByCableAsync(IFl5ConnectionManager manager)
     {
         var coordinator = Create(manager);
         await coordinator.StartAsync();

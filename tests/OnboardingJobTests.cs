@@ -29,6 +29,11 @@ public class OnboardingJobTests
                 Assert.Equal(RouteKind.SoftAp, accessPoint.Kind);
                 Assert.Equal("Ralvalin5", accessPoint.Ssid);
             });
+
+        // A discovery that outlasts the detection budget leaves what the scan found to choose from.
+        var slow = Create(StalledManager.Create(new MockFl5ConnectionManager(), "DiscoverReachableDevicesAsync"));
+        await slow.StartAsync();
+        Assert.Equal(RouteKind.SoftAp, Assert.IsType<DeviceSelectionState>(slow.State).Routes.Single().Kind);
     }
 
     [Fact]
@@ -41,6 +46,15 @@ public class OnboardingJobTests
         var connected = Assert.IsType<ConnectedState>(coordinator.State);
         Assert.Equal(ConnectionMethod.Wired, connected.Method);
         Assert.Equal(await manager.GetDeviceNetworkAsync(), connected.DeviceNetwork);
+
+        // Going back to the chooser while the device is still being read keeps the chooser.
+        var stalled = Create(StalledManager.Create(new MockFl5ConnectionManager(), "GetDeviceNetworkAsync"));
+        await stalled.StartAsync();
+        await stalled.SelectRouteAsync(Assert.IsType<DeviceSelectionState>(stalled.State).Routes[0]);
+        var connecting = stalled.ConnectViaInterfaceAsync(Assert.IsType<InterfaceSelectionState>(stalled.State).Interfaces[0]);
+        stalled.BackToChooser();
+        await connecting;
+        Assert.IsType<DeviceSelectionState>(stalled.State);
     }
 
     [Fact]

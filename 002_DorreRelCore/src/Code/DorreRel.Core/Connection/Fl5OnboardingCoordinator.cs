@@ -171,10 +171,10 @@ public sealed class Fl5OnboardingCoordinator
         var devTask = _manager.DiscoverReachableDevicesAsync(ct);
 
         IReadOnlyList<WifiNetwork> aps = Array.Empty<WifiNetwork>();
-        try { aps = await apTask.ConfigureAwait(false); } catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
+        try { aps = await apTask.ConfigureAwait(false); } catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
 
         IReadOnlyList<Fl5DiscoveredDevice> devices = Array.Empty<Fl5DiscoveredDevice>();
-        try { devices = await devTask.ConfigureAwait(false); } catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
+        try { devices = await devTask.ConfigureAwait(false); } catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
 
         foreach (var device in devices)
         {
@@ -404,6 +404,7 @@ public sealed class Fl5OnboardingCoordinator
             online = await _manager.DeviceHasInternetAsync(probe.Token).ConfigureAwait(false);
         }
         catch { }
+        if (ct.IsCancellationRequested) return;
         SetState(new ConnectedState(method, baseUrl, online, null, _connectedDeviceNetwork));
     }
 
@@ -1091,6 +1092,7 @@ public sealed class Fl5OnboardingCoordinator
 
             var network = await SafeGetDeviceNetworkAsync(ct).ConfigureAwait(false);
             _connectedDeviceNetwork = network ?? _connectedDeviceNetwork;
+            if (ct.IsCancellationRequested) return;
 
             if (status == DeviceInternetStatus.Online)
             {
