@@ -63,15 +63,15 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
 
     public WindowsFl5ConnectionManager()
     {
-        var pinned = new SocketsHttpHandler
+        var acceptAny = new SocketsHttpHandler
         {
             SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true },
             ConnectTimeout = RequestTimeout,
             ConnectCallback = HappyEyeballsConnectAsync,
         };
 
-        _http = new HttpClient(pinned) { Timeout = RequestTimeout };
-        _slowHttp = new HttpClient(pinned, disposeHandler: false) { Timeout = TimeSpan.FromSeconds(60) };
+        _http = new HttpClient(acceptAny) { Timeout = RequestTimeout };
+        _slowHttp = new HttpClient(acceptAny, disposeHandler: false) { Timeout = TimeSpan.FromSeconds(60) };
 
         var discovery = new SocketsHttpHandler
         {

@@ -50,7 +50,7 @@ public static class AppServices
 
 /// <summary>
 /// Writes every <see cref="IFl5Logger"/> line to a per-session log file under
-/// <c>%LOCALAPPDATA%\Fuelink5Helper\logs</c> so diagnostics are capturable from a
+/// <c>%LOCALAPPDATA%\DorreRel\logs</c> so diagnostics are capturable from a
 /// WPF build, where there's no console. Also exposes <see cref="Path"/>.
 /// </summary>
 public sealed class FileFl5Logger : IFl5Logger

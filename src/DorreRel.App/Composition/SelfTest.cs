@@ -8,9 +8,9 @@ using DorreRel.Platform.Windows;
 namespace DorreRel.App.Composition;
 
 /// <summary>
-/// Hidden --self-test mode (no process-level stdout capture under WPF, so this
+/// Hidden --selftest mode (no process-level stdout capture under WPF, so this
 /// shows a MessageBox AND writes a report file). Run from an elevated terminal:
-///   DorreRel.App.exe --self-test
+///   DorreRel.App.exe --selftest
 /// Exercises the real-device path: presence, wired state, reachability, snapshot,
 /// the FL5 AP scanner (expected 0 while the device AP is off), mDNS, device trust
 /// and the Wi-Fi name validator.
@@ -29,9 +29,9 @@ public static class SelfTest
 
         try
         {
-            var hasIf = await manager.ProbeDevicePresentAsync().ConfigureAwait(false);
-            P($"[{(hasIf ? "PASS" : "FAIL")}] ProbeDevicePresentAsync -> {hasIf} (device reachable as a real FL5, any medium)");
-            ok &= hasIf;
+            var present = await manager.ProbeDevicePresentAsync().ConfigureAwait(false);
+            P($"[{(present ? "PASS" : "FAIL")}] ProbeDevicePresentAsync -> {present} (device reachable as a real FL5, any medium)");
+            ok &= present;
 
             var wired = await manager.ProbeWiredAsync().ConfigureAwait(false);
             P($"[INFO] ProbeWiredAsync -> {wired} " +
@@ -66,27 +66,27 @@ public static class SelfTest
 
             // Device-trust resolution for the base URL, the bare host name, each
             // resolved IPv4 and any targets from FL5_SELFTEST_TRUST_TARGETS (";"-separated).
-            foreach (var t0 in new[] { baseUrl, "https://ralvalin5" }
+            foreach (var target in new[] { baseUrl, "https://ralvalin5" }
                 .Concat(mdns.Where(a => a.AddressFamily == AddressFamily.InterNetwork)
                     .Select(a => $"https://{a}"))
                 .Concat((Environment.GetEnvironmentVariable("FL5_SELFTEST_TRUST_TARGETS") ?? "")
                     .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 .Distinct())
             {
-                manager.SetSessionDeviceTarget(t0);
+                manager.SetSessionDeviceTarget(target);
                 var trust = await manager.GetDeviceTrustAsync().ConfigureAwait(false);
-                P($"[INFO] GetDeviceTrustAsync({t0}) -> {trust}");
+                P($"[INFO] GetDeviceTrustAsync({target}) -> {trust}");
             }
             manager.SetSessionDeviceTarget(null);
 
             // WifiNameValidator: names that exceed 32 bytes, contain a reserved char,
             // or contain a control char are rejected.
-            foreach (var hex in new[] { "TestNet", "Ralvalin5", "bad\"quote", "star*", "ctl\x01", new string('x', 33) })
+            foreach (var name in new[] { "TestNet", "Ralvalin5", "bad\"quote", "star*", "ctl\x01", new string('x', 33) })
             {
-                var err = WifiNameValidator.Validate(hex);
-                var expectPass = hex is "TestNet" or "Ralvalin5" ? err is null : err is not null;
+                var err = WifiNameValidator.Validate(name);
+                var expectPass = name is "TestNet" or "Ralvalin5" ? err is null : err is not null;
                 ok &= expectPass;
-                P($"[{(expectPass ? "PASS" : "FAIL")}] WifiNameValidator(\"{hex.Replace("\x01", "\\x01")}\") -> {err ?? "valid"}");
+                P($"[{(expectPass ? "PASS" : "FAIL")}] WifiNameValidator(\"{name.Replace("\x01", "\\x01")}\") -> {err ?? "valid"}");
             }
         }
         catch (Exception ex)

@@ -179,7 +179,7 @@ namespace DorreRel.App.ViewModels
         public ICommand CancelCommand { get; }
     }
 
-    public static class ApBelliOwned
+    public static class ScreenTexts
     {
         // The password screen's "I don't know the password" choice.
         public const string PasswordEntryDontKnowText = "I don't know the password";
@@ -190,7 +190,7 @@ namespace DorreRel.App.ViewModels
         public string Body => ManualFallbackAvailable
             ? $"Join the \"{Ssid}\" network yourself - its password is printed on a sticker on the device. " +
               "If it won't appear in your Wi-Fi list on its own, hold the Ralvalin5's Wi-Fi button for at least five seconds, " +
-              $"then join it from your computer's Wi-Fi menu. This page stays open - choose \"{ApBelliOwned.PasswordEntryDontKnowText}\" below to continue."
+              $"then join it from your computer's Wi-Fi menu. This page stays open - choose \"{ScreenTexts.PasswordEntryDontKnowText}\" below to continue."
             : $"Join the \"{Ssid}\" network. While manual Ralvalin5 Wi-Fi is disabled, this app can't join it " +
               "automatically - hold the Ralvalin5's Wi-Fi button for at least five seconds (see the device's Wi-Fi menu mode), " +
               "then join it yourself from your computer's Wi-Fi menu, or cancel.";

@@ -449,9 +449,9 @@ public sealed class Fl5OnboardingCoordinator
             _log.Log(saved is null
                 ? "  saved creds: none"
                 : $"  saved creds: ssid={saved.Ssid}, bssid={saved.Bssid}, hasPassword={!string.IsNullOrEmpty(saved.Password)}");
-            if (saved is { } know && !string.IsNullOrEmpty(know.Password))
+            if (saved is { } known && !string.IsNullOrEmpty(known.Password))
             {
-                SetState(new TryingSecuredState("Looking for " + know.Ssid + "…"));
+                SetState(new TryingSecuredState("Looking for " + known.Ssid + "…"));
                 // Poll rather than trusting a single scan: a just-appeared AP can be
                 // invisible to one probe.
                 bool present = false;
@@ -460,7 +460,7 @@ public sealed class Fl5OnboardingCoordinator
                     SetDetail(probe == 1
                         ? "Scanning for Wi-Fi networks…"
                         : $"Not seen yet — scanning again ({probe} of {PresenceProbeAttempts})…");
-                    present = await _manager.IsApPresentAsync(know.Ssid, know.Bssid, ct).ConfigureAwait(false);
+                    present = await _manager.IsApPresentAsync(known.Ssid, known.Bssid, ct).ConfigureAwait(false);
                     _log.Log($"  IsApPresent probe {probe}/{PresenceProbeAttempts} -> {present}");
                     if (!present && probe < PresenceProbeAttempts)
                     {
@@ -477,8 +477,8 @@ public sealed class Fl5OnboardingCoordinator
                     for (int attempt = 1; attempt <= 2 && !ct.IsCancellationRequested; attempt++)
                     {
                         SetState(new TryingSecuredState(
-                            $"Attempting to connect to {know.Ssid}… (try {attempt} of {2})"));
-                        ok = await _manager.JoinFl5ApSecuredAsync(know.Ssid, know.Password, know.Bssid, ct).ConfigureAwait(false);
+                            $"Attempting to connect to {known.Ssid}… (try {attempt} of {2})"));
+                        ok = await _manager.JoinFl5ApSecuredAsync(known.Ssid, known.Password, known.Bssid, ct).ConfigureAwait(false);
                         _log.Log($"  JoinFl5ApSecured try {attempt}/{2} -> {ok}");
                         if (ok) break;
                     }
@@ -486,11 +486,11 @@ public sealed class Fl5OnboardingCoordinator
 
                     if (ok)
                     {
-                        await OnSecuredConnectedAsync(know.Ssid, know.Password, know.Bssid, ct).ConfigureAwait(false);
+                        await OnSecuredConnectedAsync(known.Ssid, known.Password, known.Bssid, ct).ConfigureAwait(false);
                         return;
                     }
                     _securedAttempted = true;
-                    SetState(new PasswordEntryState(know.Ssid, "Couldn't connect with the saved password.", PrefillPassword: know.Password));
+                    SetState(new PasswordEntryState(known.Ssid, "Couldn't connect with the saved password.", PrefillPassword: known.Password));
                     return;
                 }
 
