@@ -10,6 +10,7 @@ using DorreRel.App.ViewModels;
 using DorreRel.Core.Abstractions;
 using DorreRel.Core.Connection;
 using DorreRel.Platform.Windows;
+using DorreRel.Platform.Windows.Networking;
 
 namespace DorreRel.App;
 
@@ -50,7 +51,7 @@ public partial class App : Application
 
         // Recovery harness: restore any leftover pending backup and exit
         // without showing any UI.
-        if (e.Args.Any(a => string.Equals(a, "--restore-pending", System.StringComparison.OrdinalIgnoreCase)))
+        if (e.Args.Any(a => string.Equals(a, HostRestoreJournal.RestoreArgument, System.StringComparison.OrdinalIgnoreCase)))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             await Task.Run(() =>

@@ -120,7 +120,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
             return false;
         }
 
-        var network = await GetJsonAsync<GetNetworkResponse>("https://ralvalin5.local/api/getNetwork", ct).ConfigureAwait(false);
+        var network = await GetJsonAsync<GetNetworkResponse>(WiredBaseUrl + "/api/getNetwork", ct).ConfigureAwait(false);
         return network?.Network?.IpAddresses?.Any(a =>
             string.Equals(a.Name, "eth0", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(a.Address)) ?? false;
     }
@@ -202,7 +202,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
 
     private async Task<bool> ProbeHostIsFl5Async(CancellationToken ct)
     {
-        var network = await GetJsonAsync<GetNetworkResponse>("https://ralvalin5.local/api/getNetwork", ct).ConfigureAwait(false);
+        var network = await GetJsonAsync<GetNetworkResponse>(WiredBaseUrl + "/api/getNetwork", ct).ConfigureAwait(false);
         return network?.Network is not null;
     }
 
@@ -689,7 +689,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
                 return null;
             }
 
-            apConfig = await GetJsonAsync<ApConfigResponse>($"https://ralvalin5.local/api/apConfig", ct).ConfigureAwait(false);
+            apConfig = await GetJsonAsync<ApConfigResponse>(WiredBaseUrl + "/api/apConfig", ct).ConfigureAwait(false);
             if (apConfig != null || attempt + 1 >= MaxAttempts)
             {
                 break;
@@ -790,7 +790,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
     {
         try
         {
-            var current = await GetJsonAsync<ApConfigResponse>($"https://ralvalin5.local/api/apConfig", ct).ConfigureAwait(false);
+            var current = await GetJsonAsync<ApConfigResponse>(WiredBaseUrl + "/api/apConfig", ct).ConfigureAwait(false);
             if (current == null)
             {
                 return;
@@ -810,7 +810,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeoutCts.CancelAfter(RequestTimeout);
-            using var resp = await _http.PutAsync($"https://ralvalin5.local/api/apConfig", content, timeoutCts.Token).ConfigureAwait(false);
+            using var resp = await _http.PutAsync(WiredBaseUrl + "/api/apConfig", content, timeoutCts.Token).ConfigureAwait(false);
         }
         catch { }
     }
@@ -838,10 +838,10 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
             return null;
         }
 
-        var ipConfig = await GetJsonAsync<IpConfigResponse>($"https://ralvalin5.local/api/ipConfig", ct).ConfigureAwait(false);
+        var ipConfig = await GetJsonAsync<IpConfigResponse>(WiredBaseUrl + "/api/ipConfig", ct).ConfigureAwait(false);
         var cfg = ipConfig?.Config;
 
-        var ap = await GetJsonAsync<ApConfigResponse>($"https://ralvalin5.local/api/apConfig", ct).ConfigureAwait(false);
+        var ap = await GetJsonAsync<ApConfigResponse>(WiredBaseUrl + "/api/apConfig", ct).ConfigureAwait(false);
         var ipConfigModel = cfg == null
             ? null
             : new IpConfig(cfg.UseStaticIp, cfg.StaticIp ?? "", cfg.SubnetMaskSlash, cfg.DnsAddress ?? "", cfg.DefaultGateway ?? "");
@@ -877,7 +877,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeoutCts.CancelAfter(RequestTimeout);
-            using var resp = await _http.PutAsync($"https://ralvalin5.local/api/ipConfig", content, timeoutCts.Token).ConfigureAwait(false);
+            using var resp = await _http.PutAsync(WiredBaseUrl + "/api/ipConfig", content, timeoutCts.Token).ConfigureAwait(false);
         }
         catch { }
     }

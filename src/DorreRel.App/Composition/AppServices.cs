@@ -42,8 +42,7 @@ public static class AppServices
 
         var env = Environment.GetEnvironmentVariable("FL5_HELPER_MANAGER");
         if (string.Equals(env, "mock", StringComparison.OrdinalIgnoreCase)) return false;
-        // "real" is the default either way; the explicit branch keeps the intent obvious.
-        _ = string.Equals(env, "real", StringComparison.OrdinalIgnoreCase);
+        // "real" is the default.
         return true;
     }
 }

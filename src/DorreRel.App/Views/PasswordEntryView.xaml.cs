@@ -20,9 +20,9 @@ public partial class PasswordEntryView : UserControl
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
-        if (DataContext is PasswordEntryViewModel { PrefillPassword.Length: > 0 })
+        if (DataContext is PasswordEntryViewModel { PrefillPassword.Length: > 0 } viewModel)
         {
-            Password.Password = ((PasswordEntryViewModel)DataContext).PrefillPassword;
+            Password.Password = viewModel.PrefillPassword;
         }
     }
 

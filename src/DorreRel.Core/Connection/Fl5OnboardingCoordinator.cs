@@ -477,9 +477,9 @@ public sealed class Fl5OnboardingCoordinator
                     for (int attempt = 1; attempt <= 2 && !ct.IsCancellationRequested; attempt++)
                     {
                         SetState(new TryingSecuredState(
-                            $"Attempting to connect to {known.Ssid}… (try {attempt} of {2})"));
+                            $"Attempting to connect to {known.Ssid}… (try {attempt} of 2)"));
                         ok = await _manager.JoinFl5ApSecuredAsync(known.Ssid, known.Password, known.Bssid, ct).ConfigureAwait(false);
-                        _log.Log($"  JoinFl5ApSecured try {attempt}/{2} -> {ok}");
+                        _log.Log($"  JoinFl5ApSecured try {attempt}/2 -> {ok}");
                         if (ok) break;
                     }
                     if (ct.IsCancellationRequested) return;
@@ -732,7 +732,7 @@ public sealed class Fl5OnboardingCoordinator
             if (ct.IsCancellationRequested) return;
 
             var pcSummary = hostInternet.Count == 0
-                ? (string?)null
+                ? null
                 : string.Join(", ", hostInternet.Select(p => p.Label));
             string? sharingReason;
             if (pcSummary is null)

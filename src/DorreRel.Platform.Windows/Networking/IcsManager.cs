@@ -27,8 +27,8 @@ public static class IcsManager
             dynamic? pubCfg = FindConfig(mgr, publicConnectionGuid);
             dynamic? privCfg = FindConfig(mgr, privateConnectionGuid);
             if (pubCfg is null || privCfg is null) return null;
-            pubCfg!.EnableSharing(SharingTypePublic);
-            privCfg!.EnableSharing(SharingTypePrivate);
+            pubCfg.EnableSharing(SharingTypePublic);
+            privCfg.EnableSharing(SharingTypePrivate);
             return snapshot;
         }
         catch { return null; }
@@ -57,18 +57,17 @@ public static class IcsManager
         if (mgr is null) return false;
         try
         {
-            dynamic? dynMgr = mgr;
             if (!DisableAll(mgr)) return false;
             if (restore is null) return true;
             if (restore.PublicGuid is not null)
             {
                 dynamic? c = FindConfig(mgr, restore.PublicGuid);
-                if (c is not null) c!.EnableSharing(SharingTypePublic);
+                if (c is not null) c.EnableSharing(SharingTypePublic);
             }
             if (restore.PrivateGuid is not null)
             {
                 dynamic? c = FindConfig(mgr, restore.PrivateGuid);
-                if (c is not null) c!.EnableSharing(SharingTypePrivate);
+                if (c is not null) c.EnableSharing(SharingTypePrivate);
             }
             return true;
         }
@@ -98,7 +97,7 @@ public static class IcsManager
                     var sharing = ((dynamic)mgr).INetSharingConfigurationForINetConnection(conn);
                     if (!(bool)sharing.SharingEnabled) continue;
                     int type = (int)sharing.SharingConnectionType;
-                    string guid = (string)((dynamic)((dynamic)mgr).NetConnectionProps(conn)).Guid;
+                    string guid = (string)((dynamic)mgr).NetConnectionProps(conn).Guid;
                     if (type == SharingTypePublic) publicGuid = guid;
                     else if (type == SharingTypePrivate) privateGuid = guid;
                 }
@@ -121,7 +120,7 @@ public static class IcsManager
                 {
                     var sharing = ((dynamic)mgr).INetSharingConfigurationForINetConnection(conn);
                     if ((bool)sharing.SharingEnabled)
-                        ((dynamic)sharing).DisableSharing();
+                        sharing.DisableSharing();
                 }
                 catch { allOk = false; }
             }
@@ -138,7 +137,7 @@ public static class IcsManager
             {
                 try
                 {
-                    var guid = (string)((dynamic)((dynamic)mgr).NetConnectionProps(conn)).Guid;
+                    var guid = (string)((dynamic)mgr).NetConnectionProps(conn).Guid;
                     if (string.Equals(guid, connectionGuid, StringComparison.OrdinalIgnoreCase))
                         return ((dynamic)mgr).INetSharingConfigurationForINetConnection(conn);
                 }
