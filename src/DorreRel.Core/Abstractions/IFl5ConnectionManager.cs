@@ -17,7 +17,7 @@ public interface IFl5ConnectionManager
     event EventHandler<string>? ProgressChanged;
 
     /// <summary>
-    /// Step 1: probe the Sw5's wired entrypoint — see <c>wired-discovery.md</c>: reach
+    /// Probes the Sw5's wired entrypoint — see <c>wired-discovery.md</c>: reach
     /// <c>wiredBaseUrl</c> (<c>192.168.0.26</c>) and give an OS-visible wired-interface hint. On
     /// success, <see cref="GetDeviceBaseUrl"/> and the Wired mode methods target the wired address.
     /// </summary>
@@ -67,10 +67,10 @@ public interface IFl5ConnectionManager
 
     /// <summary>
     /// Forces the bootstrap SSID up: flip globals → renew → wait → scan+join. Used when the user
-    /// taps Configure on a whitelisted MAC (Hot spot row, or panel 2 as the last recourse), or
+    /// taps Configure on a whitelisted MAC, or
     /// when the device is already reachable over a different base URL. On success, <c>WifiSsid</c>,
     /// <c>WifiPassword</c>, and <c>WifiBssid</c> are populated from the current device config and
-    /// persisted to the credential store for panel 3.
+    /// persisted to the credential store.
     /// </summary>
     Task<Fl5ApBootstrap> BootstrapApAsync(CancellationToken ct = default);
 
@@ -85,8 +85,8 @@ public interface IFl5ConnectionManager
     Task RestoreApConfigAsync(bool enableAp, bool enableSsid, CancellationToken ct = default);
 
     /// <summary>
-    /// Lightweight HTTP reachability check against an explicit base URL. Used by the Mode B
-    /// monitor to recognise a wired LAN address as an alternate path to the same device.
+    /// Lightweight HTTP reachability check against an explicit base URL. Used to
+    /// recognise a wired LAN address as an alternate path to the same device.
     /// </summary>
     Task<bool> ProbeDeviceReachableAsync(string baseUrl, CancellationToken ct = default);
 
@@ -179,7 +179,7 @@ public interface IFl5ConnectionManager
 
     /// <summary>
     /// Host-side restore for the abort path: broadcast full flush + DHCP re-renew if a pending
-    /// snapshot is present (so the panel-2 "Compensate / Reboot host" warning flow can proceed
+    /// snapshot is present (so the "Compensate / Reboot host" warning flow can proceed
     /// entirely from the app, no terminal at wherever the Sw5 sits). No-op otherwise.
     /// </summary>
     void RestorePendingHostChanges();

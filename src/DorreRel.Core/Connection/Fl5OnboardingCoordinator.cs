@@ -425,7 +425,7 @@ public sealed class Fl5OnboardingCoordinator
     // ====== Branch: Wi-Fi fresh-device bring-up ======
 
     /// <summary>
-    /// Phase-0 Wi-Fi attempt: probe for the saved Ralvalin5 network first and
+    /// First Wi-Fi attempt: probe for the saved Ralvalin5 network first and
     /// otherwise switch to the guided scan phase, which re-issues the scan every 2 s.
     /// </summary>
     public async Task JoinWifiAsync(string ssid)
