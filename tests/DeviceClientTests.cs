@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using DorreRel.Core.Models;
 using DorreRel.Platform.Windows;
 
@@ -59,5 +62,28 @@ public sealed class DeviceClientTests : IDisposable
         Assert.Equal(DeviceTrust.Unverified, await _manager.GetDeviceTrustAsync());
         Assert.False(await _manager.PushStaWifiAsync("Mock Home", "password1"));
         Assert.DoesNotContain("PUT /api/wifiChange", _device.Requests);
+    }
+
+    [Fact]
+    public async Task SessionProxy_CarriesTheAnswerAfterTheClientHasSentItsRequest()
+    {
+        var device = new TcpListener(IPAddress.Loopback, 0);
+        device.Start();
+        using var proxy = LoopbackDeviceProxy.Start((IPEndPoint)device.LocalEndpoint);
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, proxy.Port);
+        var clientStream = client.GetStream();
+        await clientStream.WriteAsync(Encoding.ASCII.GetBytes("ping"));
+        client.Client.Shutdown(SocketShutdown.Send);
+
+        using (var upstream = await device.AcceptTcpClientAsync())
+        {
+            var deviceStream = upstream.GetStream();
+            var request = await new StreamReader(deviceStream).ReadToEndAsync();
+            await deviceStream.WriteAsync(Encoding.ASCII.GetBytes(request.ToUpperInvariant()));
+        }
+        device.Stop();
+
+        Assert.Equal("PING", await new StreamReader(clientStream).ReadToEndAsync());
     }
 }

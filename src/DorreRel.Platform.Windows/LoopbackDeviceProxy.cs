@@ -73,9 +73,11 @@ internal sealed class LoopbackDeviceProxy : IDisposable
             await upstream.ConnectAsync(_target, _cts.Token).ConfigureAwait(false);
             using var upstreamStream = new NetworkStream(upstream, ownsSocket: false);
             using var inboundStream = inbound.GetStream();
-            var toDevice = inboundStream.CopyToAsync(upstreamStream, _cts.Token);
-            var toClient = upstreamStream.CopyToAsync(inboundStream, _cts.Token);
-            await Task.WhenAny(toDevice, toClient).ConfigureAwait(false);
+            var toDevice = inboundStream.CopyToAsync(upstreamStream, _cts.Token)
+                .ContinueWith(_ => upstream.Shutdown(SocketShutdown.Send), TaskScheduler.Default);
+            var toClient = upstreamStream.CopyToAsync(inboundStream, _cts.Token)
+                .ContinueWith(_ => inbound.Client.Shutdown(SocketShutdown.Send), TaskScheduler.Default);
+            await Task.WhenAll(toDevice, toClient).ConfigureAwait(false);
         }
         catch
         {

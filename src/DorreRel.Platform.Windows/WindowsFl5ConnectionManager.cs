@@ -718,8 +718,9 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
             apConfig.EnableSsid);
 
         Report("Applying settings…");
-        await PutApConfigAsync(apConfig.Ssid ?? Fl5ApSsidPrefix, apConfig.Password ?? "", enableSsid: true, enableAp: true, ct).ConfigureAwait(false);
-        return captured;
+        return await PutApConfigAsync(apConfig.Ssid ?? Fl5ApSsidPrefix, apConfig.Password ?? "", enableSsid: true, enableAp: true, ct).ConfigureAwait(false)
+            ? captured
+            : null;
     }
 
     /// <summary>
@@ -801,7 +802,7 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
         catch { }
     }
 
-    private async Task PutApConfigAsync(string ssid, string password, bool enableSsid, bool enableAp, CancellationToken ct)
+    private async Task<bool> PutApConfigAsync(string ssid, string password, bool enableSsid, bool enableAp, CancellationToken ct)
     {
         var dto = new ApConfigDto { Ssid = ssid, Password = password, EnableSsid = enableSsid, EnableAp = enableAp };
         try
@@ -811,8 +812,12 @@ public sealed class WindowsFl5ConnectionManager : IFl5ConnectionManager
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeoutCts.CancelAfter(RequestTimeout);
             using var resp = await _http.PutAsync(WiredBaseUrl + "/api/apConfig", content, timeoutCts.Token).ConfigureAwait(false);
+            return resp.IsSuccessStatusCode;
         }
-        catch { }
+        catch
+        {
+            return false;
+        }
     }
 
     /// <summary>Cheap, throwaway reachability check: any HTTP answer counts.</summary>
