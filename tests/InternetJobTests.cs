@@ -49,6 +49,8 @@ public class InternetJobTests
         manager.DeviceOnline = true;
         await coordinator.GetInternetAsync();
         Assert.Equal(InternetProvisionMethod.AlreadyOnline, Assert.IsType<InternetActiveState>(coordinator.State).Provided);
+        await coordinator.StopInternetAsync();
+        Assert.True(Assert.IsType<ConnectedState>(coordinator.State).DeviceHasInternet);
     }
 
     [Fact]
@@ -117,5 +119,12 @@ public class InternetJobTests
         stalled.CancelInternet();
         await following;
         Assert.IsType<ConnectedState>(stalled.State);
+
+        // Cancelling while internet access is turned off still leaves the network.
+        await stalled.GetInternetAsync();
+        var stopping = stalled.StopInternetAsync();
+        stalled.CancelInternet();
+        await stopping;
+        Assert.IsType<DisconnectedState>(stalled.State);
     }
 }

@@ -38,6 +38,7 @@ public sealed class Fl5OnboardingCoordinator
     private bool _internetSsidFromScan;
     private IReadOnlyList<AvailableWifiNetwork> _lastInternetScan = Array.Empty<AvailableWifiNetwork>();
     private Fl5DeviceNetwork? _connectedDeviceNetwork;
+    private bool _deviceHasInternet;
 
     public OnboardingState State { get; private set; } = new DetectingState();
 
@@ -405,6 +406,7 @@ public sealed class Fl5OnboardingCoordinator
         }
         catch { }
         if (ct.IsCancellationRequested) return;
+        _deviceHasInternet = online;
         SetState(new ConnectedState(method, baseUrl, online, null, _connectedDeviceNetwork));
     }
 
@@ -762,7 +764,7 @@ public sealed class Fl5OnboardingCoordinator
         {
             // Any unexpected failure still gives the user a way forward.
             _log.Log("GetInternet preflight failed: " + ex.Message);
-            SetState(new ConnectedState(method, baseUrl, false,
+            SetState(new ConnectedState(method, baseUrl, _deviceHasInternet,
                 _activeInternetSummary is null ? null : _activeInternet, _connectedDeviceNetwork));
         }
     }
@@ -779,6 +781,7 @@ public sealed class Fl5OnboardingCoordinator
         {
             var status = await _manager.CheckDeviceInternetAsync(probe.Token).ConfigureAwait(false);
             _log.Log("  device internet check: " + status);
+            if (status != DeviceInternetStatus.Unknown) _deviceHasInternet = status == DeviceInternetStatus.Online;
             return status;
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
@@ -1190,7 +1193,8 @@ public sealed class Fl5OnboardingCoordinator
         {
             // The Ralvalin5 was moved onto the configured Wi-Fi network — stopping internet
             // means leaving it, otherwise the session would claim a connection that's gone.
-            await _manager.LeaveFl5ApAsync(ct).ConfigureAwait(false);
+            try { await _manager.LeaveFl5ApAsync(ct).ConfigureAwait(false); }
+            catch { }
             SetState(new DisconnectedState(
                 "Internet access turned off. The Ralvalin5 has left the Wi-Fi network. " +
                 "Plug its Ethernet cable back in (or use its Wi-Fi), then reconnect."));
@@ -1209,7 +1213,7 @@ public sealed class Fl5OnboardingCoordinator
         if (State is not InternetStateBase cs) return;
         FreshToken();
         var active = _activeInternetSummary is null ? null : _activeInternet;
-        SetState(new ConnectedState(cs.Method, cs.BaseUrl, active.HasValue, active, _connectedDeviceNetwork));
+        SetState(new ConnectedState(cs.Method, cs.BaseUrl, _deviceHasInternet || active.HasValue, active, _connectedDeviceNetwork));
     }
 
     // ====== Internet provisioning state helpers ======
